@@ -159,10 +159,11 @@ namespace Keysight.FirmwareUpdate
             this.socket = new TcpClient();
 
             // BeginConnect with WaitOne limits the wait to connectTimeoutMS instead of the system
-            // connect timeout.
+            // connect timeout. A refused connection completes the wait too, so the socket must
+            // also be connected.
             IAsyncResult res = this.socket.BeginConnect(address, port, null, null);
             bool success = res.AsyncWaitHandle.WaitOne(connectTimeoutMS, true);
-            if (!success)
+            if (!success || !this.socket.Connected)
             {
                 this.socket.Close();
                 if (this.ThrowExceptions)

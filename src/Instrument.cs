@@ -106,9 +106,8 @@ namespace Keysight.FirmwareUpdate
             string result = io.Query("*IDN?");
             idnString = result;
 
-            // A reply with fewer than four comma-separated fields throws IndexOutOfRangeException
-            // in the lines below, not this exception.
-            if (idnString.Equals(""))
+            // A reply needs four comma-separated fields: company, model, serial and firmware.
+            if (idnString.Split(',').Length < 4)
                 throw new Exception("Invalid identification string returned from instrument");
 
             string[] s = result.Split(',');

@@ -95,9 +95,9 @@ namespace Keysight.FirmwareUpdate
                     {
                         // viFindRsrc already placed the first match in resourceString, so only
                         // count - 1 more are fetched. For example, count = 3 gives n = 2 and 1,
-                        // which is two viFindNext calls. With count of 1 or less the loop never
-                        // runs and the method still returns true.
-                        for (int n = count - 1; n > 0; n--)
+                        // which is two viFindNext calls. With count of 1 there is no other
+                        // candidate: the one viFindNext call fails, and so does the method.
+                        for (int n = Math.Max(count - 1, 1); n > 0; n--)
                         {
                             this.viError = visa32.viFindNext(deviceList, resourceString);
                             if (this.viError < 0)
