@@ -106,8 +106,10 @@ namespace Keysight.FirmwareUpdate
             switch (this.Info.Library)
             {
                 case IOLibrary.VISA:
-                    // A new VisaIO is created on every Connect. IsConnected is set only when
-                    // ConnectVISA succeeds.
+                    // A new VisaIO is created on every Connect, after the open session is closed.
+                    // IsConnected is set only when ConnectVISA succeeds.
+                    if (this.visaIO != null && this.IsConnected)
+                        this.visaIO.CloseVisa();
                     this.visaIO = new VisaIO();
                     if (this.visaIO.ConnectVISA(info.ResourceDescriptor, this.Info.ConnectTimeoutMS, this.Info.ReceiveTimeoutMS))
                     {
@@ -201,7 +203,7 @@ namespace Keysight.FirmwareUpdate
             this.socket.NoDelay = true;
             this.socket.ReceiveBufferSize = 60000;
             this.socket.SendBufferSize = 60000;
-            this.socket.ReceiveTimeout = 10000;
+            this.socket.ReceiveTimeout = receiveTimeoutMS;
             this.socket.SendTimeout = 10000;
             this.socketStream = this.socket.GetStream();
             this.IsConnected = true;
@@ -217,8 +219,12 @@ namespace Keysight.FirmwareUpdate
                     this.IsConnected = false;
                     break;
                 case IOLibrary.Sockets:
-                    this.socketStream.Close();
-                    this.socketStream.Dispose();
+                    // A failed first connect leaves no stream.
+                    if (this.socketStream != null)
+                    {
+                        this.socketStream.Close();
+                        this.socketStream.Dispose();
+                    }
                     this.socketStream = null;
                     this.socket.Close();
                     this.socket = null;
@@ -369,8 +375,14 @@ namespace Keysight.FirmwareUpdate
                             // text command. The VISA timeout is therefore raised to 30 s for this
                             // write and then restored.
                             this.visaIO.Timeout = 30000;
-                            this.visaIO.Write(ref data, data.Length);
-                            this.visaIO.Timeout = origTimeout;
+                            try
+                            {
+                                this.visaIO.Write(ref data, data.Length);
+                            }
+                            finally
+                            {
+                                this.visaIO.Timeout = origTimeout;
+                            }
                             break;
 
                         case IOLibrary.Sockets:
@@ -511,8 +523,12 @@ namespace Keysight.FirmwareUpdate
             do
             {
                 // A stream read may return fewer bytes than asked for, so this keeps reading until
-                // readCount bytes have arrived.
-                pos += this.socketStream.Read(result, pos, result.Length - pos);
+                // readCount bytes have arrived. A read of 0 bytes means the peer closed the
+                // connection.
+                int read = this.socketStream.Read(result, pos, result.Length - pos);
+                if (read == 0)
+                    throw new Exception("Connection closed by the instrument.");
+                pos += read;
             } while (pos < readCount);
             if (pos != readCount)
                 throw new Exception("read more bytes than expected.");
@@ -611,6 +627,12 @@ namespace Keysight.FirmwareUpdate
                 else
                 {
                     result = Read();
+                    // Nothing came back (a timeout or an empty reply), so asking again would never
+                    // end.
+                    if (result == "")
+                    {
+                        return false;
+                    }
                 }
             }
             return true;

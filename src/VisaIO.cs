@@ -79,8 +79,10 @@ namespace Keysight.FirmwareUpdate
                         return false;
                     }
 
-                    // Find which alias is the instrument that we're looking for
-                    if (resourceString.ToString().Contains(resourceDescriptor))
+                    // Find which alias is the instrument that we're looking for. The address must be
+                    // whole "::" fields of it, such as a serial number: "GPIB0::2" is not
+                    // "GPIB0::22".
+                    if (("::" + resourceString + "::").Contains("::" + resourceDescriptor + "::"))
                     {
                         this.viError = visa32.viOpen(this.resourceManager, resourceString.ToString(), 0, connectTimeoutMS, out this.session);
                         if (this.viError < 0)
@@ -107,7 +109,7 @@ namespace Keysight.FirmwareUpdate
                                 return false;
                             }
 
-                            if (resourceString.ToString().Contains(resourceDescriptor))
+                            if (("::" + resourceString + "::").Contains("::" + resourceDescriptor + "::"))
                             {
                                 this.viError = visa32.viOpen(this.resourceManager, resourceString.ToString(), 0, connectTimeoutMS, out this.session);
                                 if (this.viError < 0)
@@ -210,6 +212,8 @@ namespace Keysight.FirmwareUpdate
         public void Clear()
         {
             int result = visa32.viClear(session);
+            if (result < 0)
+                throw new Exception(String.Format("Error clearing the instrument: viError = {0}", result));
         }
 
         /// <summary>

@@ -2,6 +2,7 @@ using System;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
+using System.Threading.Tasks;
 using Xunit;
 
 namespace Keysight.FirmwareUpdate.Tests
@@ -48,6 +49,14 @@ namespace Keysight.FirmwareUpdate.Tests
             Send(peer, "42\n");
             Assert.Equal("42", io.Query("VAL?"));
             Assert.Equal("VAL?\n", Receive(peer, 5));
+
+            // An empty reply is no error code: clearErrors gives up instead of asking forever.
+            Send(peer, "\n");
+            Task<bool> clearing = Task.Run(() => io.clearErrors());
+            bool ended = clearing.Wait(2000);
+            peer.Close();
+            Assert.True(ended);
+            Assert.False(clearing.Result);
             io.Close();
         }
 
@@ -75,6 +84,14 @@ namespace Keysight.FirmwareUpdate.Tests
             blocks = io.ReadBinaryDefiniteSizeBlocks(2);
             Assert.Equal("hello", Encoding.ASCII.GetString(blocks[0]));
             Assert.Null(blocks[1]);
+
+            // A peer that closes in the middle of a block ends the read.
+            peer = ConnectPeer(io);
+            Send(peer, "#15he");
+            peer.Close();
+            Task<byte[][]> reading = Task.Run(() => io.ReadBinaryDefiniteSizeBlocks(1));
+            Assert.True(reading.Wait(5000));
+            Assert.Null(reading.Result[0]);
             io.Close();
         }
 

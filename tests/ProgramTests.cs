@@ -103,9 +103,10 @@ namespace Keysight.FirmwareUpdate.Tests
                 new[] { "serial", "COM1", firmware },
                 new[] { "usb", "SN57000001", Path.Combine(Path.GetTempPath(), "missing.bin") },
                 new[] { "usb", "SN99999999", firmware },
+                new[] { "usb", "SN5700000", firmware },
                 new[] { "lan", "127.0.0.1", firmware }
             };
-            string[] messages = { "Usage", "serial", "missing.bin", "Unable to connect to SN99999999.", "Unable to connect to 127.0.0.1 port 5025." };
+            string[] messages = { "Usage", "serial", "missing.bin", "Unable to connect to SN99999999.", "Unable to connect to SN5700000.", "Unable to connect to 127.0.0.1 port 5025." };
 
             for (int i = 0; i < runs.Length; i++)
             {
