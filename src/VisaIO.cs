@@ -153,7 +153,7 @@ namespace Keysight.FirmwareUpdate
 
             // The receive timeout goes on the same attribute that the Timeout property reads and
             // writes. It is applied only once the session has opened.
-            visa32.viSetAttribute(this.session, 0x3FFF001A, receiveTimeoutMS);
+            visa32.viSetAttribute(this.session, visa32.VI_ATTR_TMO_VALUE, receiveTimeoutMS);
 
             short intfType = new short();
             short session = new short();
@@ -164,7 +164,7 @@ namespace Keysight.FirmwareUpdate
             // This attribute is set only when the parsed resource text contains "socket", in any
             // letter case.
             if (rawSocketBuffer.ToString().ToLower().Contains("socket"))
-                visa32.viSetAttribute(this.session, 0x3FFF0038, 1);
+                visa32.viSetAttribute(this.session, visa32.VI_ATTR_TERMCHAR_EN, 1);
 
             return true;
         }
@@ -174,12 +174,12 @@ namespace Keysight.FirmwareUpdate
             get
             {
                 byte val = 0;
-                visa32.viGetAttribute(this.session, 0x3FFF0016, out val);
+                visa32.viGetAttribute(this.session, visa32.VI_ATTR_SEND_END_EN, out val);
                 return Convert.ToBoolean(val);
             }
             set
             {
-                visa32.viSetAttribute(this.session, 0x3FFF0016, Convert.ToByte(value));
+                visa32.viSetAttribute(this.session, visa32.VI_ATTR_SEND_END_EN, Convert.ToByte(value));
             }
         }
 
@@ -188,12 +188,12 @@ namespace Keysight.FirmwareUpdate
             get
             {
                 int timeout = 0;
-                visa32.viGetAttribute(this.session, 0x3FFF001A, out timeout);
+                visa32.viGetAttribute(this.session, visa32.VI_ATTR_TMO_VALUE, out timeout);
                 return timeout;
             }
             set
             {
-                visa32.viSetAttribute(this.session, 0x3FFF001A, value);
+                visa32.viSetAttribute(this.session, visa32.VI_ATTR_TMO_VALUE, value);
             }
         }
 
