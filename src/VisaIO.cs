@@ -155,15 +155,15 @@ namespace Keysight.FirmwareUpdate
             // writes. It is applied only once the session has opened.
             visa32.viSetAttribute(this.session, visa32.VI_ATTR_TMO_VALUE, receiveTimeoutMS);
 
-            short intfType = new short();
-            short session = new short();
-            StringBuilder interfaceBoard = new StringBuilder(0x64);
-            StringBuilder rawSocketBuffer = new StringBuilder(0x64);
-            StringBuilder interfaceDescription = new StringBuilder(0x64);
-            visa32.viParseRsrcEx(this.resourceManager, resourceDescriptor, ref intfType, ref session, interfaceBoard, rawSocketBuffer, interfaceDescription);
-            // This attribute is set only when the parsed resource text contains "socket", in any
+            short intfType = 0;
+            short intfNum = 0;
+            StringBuilder resourceClass = new StringBuilder(100);
+            StringBuilder expandedName = new StringBuilder(100);
+            StringBuilder alias = new StringBuilder(100);
+            visa32.viParseRsrcEx(this.resourceManager, resourceDescriptor, ref intfType, ref intfNum, resourceClass, expandedName, alias);
+            // This attribute is set only when the expanded resource name contains "socket", in any
             // letter case.
-            if (rawSocketBuffer.ToString().ToLower().Contains("socket"))
+            if (expandedName.ToString().ToLower().Contains("socket"))
                 visa32.viSetAttribute(this.session, visa32.VI_ATTR_TERMCHAR_EN, 1);
 
             return true;
