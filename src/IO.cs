@@ -203,7 +203,6 @@ namespace Keysight.FirmwareUpdate
             this.socket.NoDelay = true;
             this.socket.ReceiveBufferSize = 60000;
             this.socket.SendBufferSize = 60000;
-            this.socket.ReceiveTimeout = receiveTimeoutMS;
             this.socket.SendTimeout = 10000;
             this.socketStream = this.socket.GetStream();
             this.IsConnected = true;

@@ -103,14 +103,13 @@ namespace Keysight.FirmwareUpdate
             io.DeviceClear();
 
             // Send "*IDN?"
-            string result = io.Query("*IDN?");
-            idnString = result;
+            idnString = io.Query("*IDN?");
 
             // A reply needs four comma-separated fields: company, model, serial and firmware.
-            if (idnString.Split(',').Length < 4)
+            string[] s = idnString.Split(',');
+            if (s.Length < 4)
                 throw new Exception("Invalid identification string returned from instrument");
 
-            string[] s = result.Split(',');
             company = s[0];
             model = s[1];
             serial = s[2];
@@ -188,7 +187,7 @@ namespace Keysight.FirmwareUpdate
                     // caller always brings up the dialog.
                     if (ManualenterBB == true)
                     {
-                        DialogResult fwStatus = System.Windows.Forms.MessageBox.Show(fwmessage, "Enter boot loader manually", MessageBoxButtons.OKCancel);
+                        DialogResult fwStatus = MessageBox.Show(fwmessage, "Enter boot loader manually", MessageBoxButtons.OKCancel);
                         if (fwStatus == DialogResult.Cancel)
                         {
                             return false;
@@ -205,7 +204,7 @@ namespace Keysight.FirmwareUpdate
                 else
                 {
                     ManualenterBB = true;
-                    DialogResult fwStatus = System.Windows.Forms.MessageBox.Show(fwmessage, "Enter boot loader manually", MessageBoxButtons.OKCancel);
+                    DialogResult fwStatus = MessageBox.Show(fwmessage, "Enter boot loader manually", MessageBoxButtons.OKCancel);
                     if (fwStatus == DialogResult.Cancel)
                     {
                         return false;

@@ -259,7 +259,7 @@ namespace Keysight.FirmwareUpdate
             if (this.viError < 0)
                 throw new Exception(String.Format("Error reading from instrument: viError = {0}", this.viError));
 
-            string result = System.Text.Encoding.Default.GetString(buffer);
+            string result = Encoding.Default.GetString(buffer);
             // Only the bytes actually received are kept. The rest of the buffer is zero-filled and
             // is cut off here.
             return result.Substring(0, bytes);
@@ -273,7 +273,7 @@ namespace Keysight.FirmwareUpdate
             int bytes = 0;
             byte[] buffer = new byte[count];
             this.viError = visa32.viRead(this.session, buffer, count, out bytes);
-            if ((bytes != count) | (this.viError < 0))
+            if ((bytes != count) || (this.viError < 0))
                 throw new Exception(String.Format("Error reading from instrument: viError = {0}", this.viError));
 
             return buffer;
